@@ -292,6 +292,17 @@ namespace XmdsServerNode.Node
             }
         }
 
+        /// <summary>
+        /// Binds the session to a new ZoneNodePlayer and enters the zone with the data's unit, at its
+        /// flag, or at its position when no such flag is named, facing its direction.
+        /// </summary>
+        public void OnPlayerEnter(IPlayer player, PlayerEnterRoomS2R data, Action<PlayerClient> callback, Action<Exception> callerror)
+        {
+            var info = this.DataRoot.Templates.getUnit(data.UnitData.UnitTemplateID).Clone() as UnitInfo;
+            (info.Properties as XmdsUnitProperties).ServerData = data.UnitData.ServerData;
+            PlayerEnter(new ZoneNodePlayer(this, player), info, data.UnitData.Force, data.FlagName, data.Pos.X, data.Pos.Y, data.direction, callback, callerror);
+        }
+
         public void OnPlayerLeave(InstancePlayer player, Action<PlayerClient> callback, Action<Exception> callerror, bool keep_object = false)
         {
             if (player != null)

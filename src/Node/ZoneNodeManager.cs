@@ -64,7 +64,7 @@ namespace XmdsServerNode.Node
             MessageFactory = TemplateManager.MessageCodec;
             // Writes the list of all registered message types next to the startup path for
             // inspection.
-            System.IO.File.WriteAllText(StartupPath + "\\codec.txt", MessageFactory.ListAll(""));
+            System.IO.File.WriteAllText(StartupPath + "/codec.txt", MessageFactory.ListAll(""));
             log.Info("********************************************************");
             log.Info("# 加载模板数据");
             log.Info("********************************************************");

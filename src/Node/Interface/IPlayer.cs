@@ -1,5 +1,5 @@
 using System;
-using ServerZoneNode;
+using static XmdsServerNode.Node.ServerZoneNode;
 
 namespace XmdsServerNode.Node.Interface
 {
