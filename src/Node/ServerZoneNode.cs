@@ -774,6 +774,7 @@ namespace XmdsServerNode.Node
 
             void CommonAIServer.Node.Interface.IPlayer.OnConnected(PlayerClient bindingg)
             {
+                this.BindingPlayer = bindingg;
             }
 
             /// <summary>
