@@ -369,8 +369,8 @@ namespace XmdsServerNode.Node
                     PlayerSaveEventR2B msg = new PlayerSaveEventR2B();
                     XmdsVirtual v1 = (XmdsVirtual)z2.BindingActor.Virtual;
                     XmdsVirtual v2 = (XmdsVirtual)z1.BindingActor.Virtual;
-                    msg.Decedent = v1.mUnit;
-                    msg.Saver = v2.mUnit;
+                    msg.Decedent = v2.mUnit;
+                    msg.Saver = v1.mUnit;
                     msg.SaveTime = time;
                     v2.ReceiveMsgR2B(msg);
                 }
