@@ -590,6 +590,7 @@ namespace CommonAI.Zone.Instance
         private static readonly Logger log = LoggerFactory.GetLogger("InstanceZone");
         private readonly Dictionary<uint, InstanceZoneObject> mObjects = new Dictionary<uint, InstanceZoneObject>();
         private readonly ConcurrentQueue<Action<InstanceZone>> mTasks = new ConcurrentQueue<Action<InstanceZone>>();
+        private readonly object mEventsLock = new object();
         private List<Event> mEvents = new List<Event>();
         private uint mNextID = 0;
 
@@ -626,7 +627,7 @@ namespace CommonAI.Zone.Instance
 
         public void queueEvent(Event evt)
         {
-            lock (mTasks) mEvents.Add(evt);
+            lock (mEventsLock) mEvents.Add(evt);
         }
 
         public void GSZoneFlagNotifyMsg(int value) { GSZoneFlag = value; }
@@ -723,7 +724,7 @@ namespace CommonAI.Zone.Instance
         /// </summary>
         public List<Event> PopEvents()
         {
-            lock (mTasks)
+            lock (mEventsLock)
             {
                 var ret = mEvents;
                 mEvents = new List<Event>();

@@ -62,7 +62,7 @@ namespace XmdsServerNode.Node
             ZoneFactory = new ZoneNodeServerFactory(mb2s2b);
             TemplateManager.setFactory(ZoneFactory);
             MessageFactory = TemplateManager.MessageCodec;
-            // Writes the list of all registered message types next to the startup path for
+            // Writes the list of all registered message types into the startup folder for
             // inspection.
             System.IO.File.WriteAllText(StartupPath + "/codec.txt", MessageFactory.ListAll(""));
             log.Info("********************************************************");
