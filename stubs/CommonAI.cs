@@ -429,13 +429,11 @@ namespace CommonAI.Zone.ZoneEditor
     {
         public static bool DEFAULT_LOAD_FROM_BIN = false;
         public readonly string RootPath;
-        public readonly MessageFactoryGenerator MessageCodec;
         public TemplateManager Templates { get; private set; }
 
         public EditorTemplates(string rootPath, MessageFactoryGenerator codec, bool loadFromBin)
         {
             RootPath = Path.Combine(AppContext.BaseDirectory, rootPath);
-            MessageCodec = codec;
         }
 
         public void LoadAllTemplates(bool reload, bool check)

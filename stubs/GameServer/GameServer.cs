@@ -12,8 +12,7 @@ namespace GameServerStandIn
     {
         public readonly string Id;
         public readonly FastSession FastSession;
-        /// <summary>Each eventNotify as (name, json), oldest first.</summary>
-        public readonly List<KeyValuePair<string, string>> Events = new List<KeyValuePair<string, string>>();
+        private readonly List<KeyValuePair<string, string>> mEvents = new List<KeyValuePair<string, string>>();
 
         public GameServer(string id)
         {
@@ -23,9 +22,9 @@ namespace GameServerStandIn
 
         public void eventNotify(string eventType, string msg)
         {
-            lock (Events)
+            lock (mEvents)
             {
-                Events.Add(new KeyValuePair<string, string>(eventType, msg));
+                mEvents.Add(new KeyValuePair<string, string>(eventType, msg));
             }
             Console.WriteLine("[game server {0}] eventNotify {1} {2}", Id, eventType, msg);
         }
@@ -35,12 +34,12 @@ namespace GameServerStandIn
             return new Ice.Connection();
         }
 
-        /// <summary>A copy of the events got so far.</summary>
+        /// <summary>Each eventNotify got so far as (name, json), oldest first.</summary>
         public List<KeyValuePair<string, string>> Got()
         {
-            lock (Events)
+            lock (mEvents)
             {
-                return new List<KeyValuePair<string, string>>(Events);
+                return new List<KeyValuePair<string, string>>(mEvents);
             }
         }
     }
