@@ -49,20 +49,26 @@ namespace XmdsServerNode.Tests
                 { ""ID"": 7, ""Name"": ""Ghost"", ""ActionQueue"": [ { ""KeyFrames"": [ { ""Spell"": { ""SpellID"": 99 } } ] } ] },
                 { ""ID"": 8, ""Name"": ""Arrow"", ""IsLaunchBody"": true, ""AttackRange"": 20, ""ActionQueue"": [ { ""KeyFrames"": [ { ""Spell"": { ""SpellID"": 5 } } ] } ] },
                 { ""ID"": 9, ""Name"": ""Spear"", ""IsLaunchBody"": true, ""AttackRange"": 20, ""ActionQueue"": [ { ""KeyFrames"": [ { ""Spell"": { ""SpellID"": 6 } } ] } ] },
-                { ""ID"": 10, ""Name"": ""Leap"", ""ActionQueue"": [ { ""IsJumpToTarget"": true, ""KeyFrames"": [ { ""Spell"": { ""SpellID"": 98 } } ] } ] } ],
+                { ""ID"": 10, ""Name"": ""Leap"", ""ActionQueue"": [ { ""IsJumpToTarget"": true, ""KeyFrames"": [ { ""Spell"": { ""SpellID"": 98 } } ] } ] },
+                { ""ID"": 11, ""Name"": ""Echo"", ""IsLaunchBody"": true, ""AttackRange"": 20, ""ActionQueue"": [ { ""KeyFrames"": [ { ""Spell"": { ""SpellID"": 12 } } ] } ] } ],
               ""Spells"": [
                 { ""ID"": 5, ""MType"": ""MOTION_TYPE_TRACK"", ""MSpeedSEC"": 8, ""MSpeedAdd"": 2, ""LifeTimeMS"": 1500, ""BodySize"": 1, ""KeyFrames"": [ { ""Attack"": {} } ] },
-                { ""ID"": 6, ""MType"": ""MOTION_TYPE_LINE"", ""BodySize"": 1, ""KeyFrames"": [ { ""Attack"": {} } ] } ] }");
+                { ""ID"": 6, ""MType"": ""MOTION_TYPE_LINE"", ""BodySize"": 1, ""KeyFrames"": [ { ""Attack"": {} } ] },
+                { ""ID"": 12, ""MType"": ""MOTION_TYPE_LINE"", ""BodySize"": 30, ""KeyFrames"": [ { ""Spell"": { ""SpellID"": 12 } }, { ""Spell"": { ""SpellID"": 97 } }, { ""Spell"": { ""SpellID"": 13 } } ] },
+                { ""ID"": 13, ""MType"": ""MOTION_TYPE_LINE"", ""BodySize"": 1, ""KeyFrames"": [ { ""Attack"": {} }, { ""Spell"": { ""SpellID"": 12 } } ] } ] }");
             var templates = new EditorTemplates(root, ZoneNodeManager.MessageFactory, false);
             templates.LoadAllTemplates(false, false);
 
             var errors = Harness.Capture(() => CheckConfigModule.CheckActiveSkillAttackRange(templates))
                 .Split('\n').Where(l => l.StartsWith("[ERROR]")).ToList();
 
-            Assert.Equal(3, errors.Count);
+            Assert.Equal(5, errors.Count);
             Assert.EndsWith("7-Ghost, 配置了不存在的法术：99", errors[0]);
             Assert.Contains("A技能：8-Arrow, 的法术：5", errors[1]);
             Assert.Contains("B技能：9-Spear, 的法术：6", errors[2]);
+            // Launched spells that are missing or launch each other are logged, not followed forever.
+            Assert.EndsWith("11-Echo, 配置了不存在的法术：97", errors[3]);
+            Assert.Contains("B技能：11-Echo, 的法术：13", errors[4]);
         }
     }
 }

@@ -421,7 +421,7 @@ namespace XmdsServerNode.Node
             this.QueueTask(new Task(() =>
             {
                 var z = client.BindingObject;
-                if (z != null)
+                if (z != null && z.BindingActor != null)
                 {
                     //修改加血逻辑，考虑到人物死亡，血量最大值改变等情况，所以首先增加相应血量，然后以人物最终血量发送给客户端
                     XmdsVirtual v = z.BindingActor.Virtual as XmdsVirtual;
@@ -433,7 +433,7 @@ namespace XmdsServerNode.Node
                     {
                         c = p.BindingObject;
                         v1 = null;
-                        if (c != null)
+                        if (c != null && c.BindingActor != null)
                         {
                             v1 = c.BindingActor.Virtual as XmdsVirtual;
                             v1.SendHPChangeMessage(v.mUnit.ID, addValue);

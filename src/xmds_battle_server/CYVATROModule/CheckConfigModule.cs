@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Web;
 using CommonAI.Zone;
 using CommonLang;
@@ -54,12 +55,16 @@ namespace xmds_battle_server.CYVATROModule
             }
         }
 
-        private static bool CheckSpellRange(CommonAI.Zone.ZoneEditor.EditorTemplates Templates, SkillTemplate skillItem, SpellTemplate spellData, int baseID = 0 )
+        private static bool CheckSpellRange(CommonAI.Zone.ZoneEditor.EditorTemplates Templates, SkillTemplate skillItem, SpellTemplate spellData, int baseID = 0, HashSet<int> launchers = null)
         {
             //如果本法术的体型包含了子弹的碰撞判定, 那么就不走正常判定
             if (spellData.HitIntervalKeyFrame == null && spellData.HitOnExplosionKeyFrame == null)
             {
                 bool bOk = true;
+                // Spells on the launch path down to this one; a child already on it is not followed
+                // again, so spells that launch themselves or each other end the recursion.
+                launchers = launchers ?? new HashSet<int>();
+                launchers.Add(spellData.ID);
                 foreach (var frameItem in spellData.KeyFrames)
                 {
                     if (frameItem.Attack != null)
@@ -76,16 +81,23 @@ namespace xmds_battle_server.CYVATROModule
                     // Skips a child spell equal to baseID, which holds the id of the last child
                     // whose range check failed, so that id is not followed again down the
                     // recursion.
-                    if (baseID == frameItem.Spell.SpellID)
+                    if (baseID == frameItem.Spell.SpellID || launchers.Contains(frameItem.Spell.SpellID))
                     {
                         continue;
                     }
 
-                    if (!CheckSpellRange(Templates, skillItem, Templates.Templates.getSpell(frameItem.Spell.SpellID), baseID))
+                    var child = Templates.Templates.getSpell(frameItem.Spell.SpellID);
+                    if (child == null)
+                    {
+                        log.Error("技能：" + skillItem.ID + "-" + skillItem.Name + ", 配置了不存在的法术：" + frameItem.Spell.SpellID);
+                        continue;
+                    }
+                    if (!CheckSpellRange(Templates, skillItem, child, baseID, launchers))
                     {
                         baseID = frameItem.Spell.SpellID;
                     }
                 }
+                launchers.Remove(spellData.ID);
 
                 if (bOk)
                 {
