@@ -137,10 +137,10 @@ namespace XmdsServerNode.CheatingDeath
 		/// </summary>
 		protected virtual bool CheckCheating(int intervalMS) {
             if(mActor.CurrentActionStatus == UnitActionStatus.Move) {
-                float by = MoveHelper.GetDistance(intervalMS, mActor.MoveSpeedSEC);
-                float rr = MathVector.getDistance(mLastPos.X, mLastPos.Y, mActor.X, mActor.Y);
-                float ex = rr - by;
-                over_move_distance += ex;
+                float allowed = MoveHelper.GetDistance(intervalMS, mActor.MoveSpeedSEC);
+                float moved = MathVector.getDistance(mLastPos.X, mLastPos.Y, mActor.X, mActor.Y);
+                float excess = moved - allowed;
+                over_move_distance += excess;
                 if(over_move_distance < 0) {
                     over_move_distance = 0;
                 } else if(over_move_distance > CheatingDeathConfig.TOTAL_EXCEPTION_MOVE_DISTANCE_LIMIT) {
@@ -154,8 +154,8 @@ namespace XmdsServerNode.CheatingDeath
                 }
                 return false;
             } else {
-                float by = MoveHelper.GetDistance(intervalMS, mActor.MoveSpeedSEC);
-                over_move_distance -= by;
+                float allowed = MoveHelper.GetDistance(intervalMS, mActor.MoveSpeedSEC);
+                over_move_distance -= allowed;
                 if(over_move_distance < 0) {
                     over_move_tick = 0;
                     over_move_distance = 0;

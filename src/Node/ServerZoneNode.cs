@@ -381,13 +381,13 @@ namespace XmdsServerNode.Node
         {
             this.QueueTask(new Task(() =>
             {
-                InstancePlayer pier;
+                InstancePlayer actor;
                 PlayerClient zoneClient;
-                if (this.GetPlayerAndClient(client.PlayerUUID, out pier, out zoneClient))
+                if (this.GetPlayerAndClient(client.PlayerUUID, out actor, out zoneClient))
                 {
-                    if (pier != null && zoneClient != null)
+                    if (actor != null && zoneClient != null)
                     {
-                        var p = pier as XmdsInstancePlayer;
+                        var p = actor as XmdsInstancePlayer;
                         p.PlayerReady();
                     }
                 }
@@ -398,14 +398,14 @@ namespace XmdsServerNode.Node
         {
             this.QueueTask(new Task(() =>
             {
-                InstancePlayer pier;
+                InstancePlayer actor;
                 PlayerClient zoneClient;
-                if (this.GetPlayerAndClient(client.PlayerUUID, out pier, out zoneClient))
+                if (this.GetPlayerAndClient(client.PlayerUUID, out actor, out zoneClient))
                 {
-                    if (pier != null && zoneClient != null)
+                    if (actor != null && zoneClient != null)
                     {
                         (zoneClient as BindingPlayerClient).OnPlayerReviveTeamInfoEventR2B(team);
-                        XmdsVirtual v = (XmdsVirtual)pier.Virtual;
+                        XmdsVirtual v = (XmdsVirtual)actor.Virtual;
                         v.ReceiveMsgR2B(team);
                     }
                 }
@@ -467,7 +467,7 @@ namespace XmdsServerNode.Node
         /// Returns a value in [0, 0.99·range] with a random sign. For range 5 it gives 0 to 4.95 in
         /// either direction; it can never reach the full range.
         /// </summary>
-        public float GetDropOffect(float dropRange) {
+        public float GetDropOffset(float dropRange) {
             int sign = Zone.RandomN.Next() % 2 == 0 ? 1 : -1;
             return dropRange * Zone.RandomN.Next(0, 100) / 100f * sign;
         }
@@ -530,8 +530,8 @@ namespace XmdsServerNode.Node
                     xp.ItemType = XmdsItemProperties.XmdsItemType.Drop;
                     float offset_x; //x轴偏移
                     float offset_z; //y轴偏移
-                    offset_x = GetDropOffect(dropRange);
-                    offset_z = GetDropOffect(dropRange);
+                    offset_x = GetDropOffset(dropRange);
+                    offset_z = GetDropOffset(dropRange);
                     // The offset is dropped and the item placed at the origin when TryTouchMap
                     // returns true for the offset point.
                     if (Zone.TryTouchMap(null,x + offset_x,y + offset_z))
@@ -772,16 +772,16 @@ namespace XmdsServerNode.Node
 
             #region ICommonPlayer
 
-            void CommonAIServer.Node.Interface.IPlayer.OnConnected(PlayerClient bindingg)
+            void CommonAIServer.Node.Interface.IPlayer.OnConnected(PlayerClient binding)
             {
-                this.BindingPlayer = bindingg;
+                this.BindingPlayer = binding;
             }
 
             /// <summary>
             /// Unbinding before Dispose makes queued tasks that read BindingObject see null and
             /// skip this player.
             /// </summary>
-            void CommonAIServer.Node.Interface.IPlayer.OnDisconnect(PlayerClient bindingg)
+            void CommonAIServer.Node.Interface.IPlayer.OnDisconnect(PlayerClient binding)
             {
                 this.player.BindingObject = null;
                 this.player.Dispose();
@@ -934,11 +934,11 @@ namespace XmdsServerNode.Node
                         // the Contains check.
                         if (!string.IsNullOrEmpty(uuid) && !this.team_info.Contains(uuid))
                         {
-                            InstancePlayer pier = this.Zone.getPlayerByUUID(uuid);
-                            if (pier != null)
+                            InstancePlayer actor = this.Zone.getPlayerByUUID(uuid);
+                            if (actor != null)
                             {
                                 this.team_info.Add(uuid);
-                                this.ForceAddObjectInView(pier);
+                                this.ForceAddObjectInView(actor);
                             }
                         }
                     }

@@ -22,17 +22,17 @@ namespace XmdsServerNode.Node {
 		private CommonLang.IO.OutputStream writer;
 		private ArraySegment<byte> ZERO_BUFF = new ArraySegment<byte>(new byte[0]);
 
-		private CommonLang.IO.IExternalizableFactory sl = null;
+		private CommonLang.IO.IExternalizableFactory factory = null;
 		CommonAI.Zone.TemplateManager templates = ZoneNodeManager.Templates.Templates;
 		#endregion
 		#region Constructors
 
 		public ZoneNodeCodec(CommonLang.IO.IExternalizableFactory externalizableFactory) {
-			sl = externalizableFactory;
+			factory = externalizableFactory;
 			input = new MemoryStream(DEFAULT_BUFFER_SIZE);
 			output = new MemoryStream(DEFAULT_BUFFER_SIZE);
-			reader = new CommonLang.IO.InputStream(input, sl);
-			writer = new CommonLang.IO.OutputStream(output, sl);
+			reader = new CommonLang.IO.InputStream(input, factory);
+			writer = new CommonLang.IO.OutputStream(output, factory);
 		}
 
         #endregion
@@ -41,7 +41,7 @@ namespace XmdsServerNode.Node {
         {
             get
             {
-                return sl;
+                return factory;
             }
         }
         #endregion 
@@ -60,7 +60,7 @@ namespace XmdsServerNode.Node {
             // doEncode.
             int type = reader.GetS32();
             
-            Type t = sl.GetType(type);
+            Type t = factory.GetType(type);
             // An unknown id gives false with a null message instead of throwing.
             if(t == null) {
                 log.Error("Unknow Protocol : >>>" + type + "<<<");
@@ -81,7 +81,7 @@ namespace XmdsServerNode.Node {
         }
 
 		public bool doEncode(CommonLang.Protocol.IMessage message, out ArraySegment<byte> data) {
-			int type = sl.GetTypeID(message.GetType());
+			int type = factory.GetTypeID(message.GetType());
 			// A type id of zero means the type is not registered; the caller then gets an empty
 			// segment.
 			if(type == 0)

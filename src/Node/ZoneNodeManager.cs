@@ -30,10 +30,10 @@ namespace XmdsServerNode.Node
         /// Setup order matters: the config is loaded first, then the zone factory and message
         /// codec, then templates (which need the codec), then anti-cheat and notify types.
         /// </summary>
-        public virtual void Init(string startup_path, Interface.IServerProxy mb2s2b, string dataPath = null) {
+        public virtual void Init(string startup_path, Interface.IServerProxy proxy, string dataPath = null) {
             System.Console.WriteLine("logger name : " + log.GetType().Name);
             Instance = this;
-            ServerProxy = mb2s2b;
+            ServerProxy = proxy;
             StartupPath = new DirectoryInfo(startup_path);
             log.Info("********************************************************");
             log.Info("# 加载配置文件");
@@ -59,7 +59,7 @@ namespace XmdsServerNode.Node
 
             XmdsConstConfig.GAME_UPDATE_INTERVAL_MS = NodeConfig.GAME_UPDATE_INTERVAL_MS;
 			log.Info("********************************************************");
-            ZoneFactory = new ZoneNodeServerFactory(mb2s2b);
+            ZoneFactory = new ZoneNodeServerFactory(proxy);
             TemplateManager.setFactory(ZoneFactory);
             MessageFactory = TemplateManager.MessageCodec;
             // Writes the list of all registered message types into the startup folder for
@@ -78,11 +78,9 @@ namespace XmdsServerNode.Node
 			Properties cheating_death_config = Properties.LoadFromResource(startup_path + "/cheating_death_config.properties", "=");
             log.Info(startup_path + "/cheating_death_config.properties");
             CheatingDeathManager.Init(cheating_death_config);
-			int min, max;
-			// The names are misleading: the first value is the worker-thread maximum, which is
-			// replaced, and the completion-port maximum is kept.
-			System.Threading.ThreadPool.GetMaxThreads(out min, out max);
-			System.Threading.ThreadPool.SetMaxThreads(NodeConfig.SYSTEM_WORK_THREAD_COUNT, max);
+			int workerThreads, completionPortThreads;
+			System.Threading.ThreadPool.GetMaxThreads(out workerThreads, out completionPortThreads);
+			System.Threading.ThreadPool.SetMaxThreads(NodeConfig.SYSTEM_WORK_THREAD_COUNT, completionPortThreads);
 			log.Info("********************************************************");
 			log.Info("初始化完成");
 
