@@ -89,7 +89,6 @@ namespace XmdsServerNode.CheatingDeath
 
         private void MActor_OnHandleAction(CommonAI.Zone.Instance.InstanceUnit unit, CommonAI.Zone.ObjectAction act) {
             if(act is UnitUpdatePosAction) {
-                UnitUpdatePosAction uu = (UnitUpdatePosAction)act;
                 mCheckFlag = true;
             }
         }

@@ -40,7 +40,7 @@ namespace XmdsServerNode.Node
         GameOverEvent mGameOver = null;
 
         public ServerZoneNode(string gameServerId) :
-            base(ZoneNodeManager.Templates, (ZoneNodeConfig)ZoneNodeManager.NodeConfig)
+            base(ZoneNodeManager.Templates, ZoneNodeManager.NodeConfig)
         {
             BindGameServerId = gameServerId;
             PauseOnNoPlayer = false;
@@ -265,8 +265,7 @@ namespace XmdsServerNode.Node
             {
                 client.Actor.IsGuard = true;
             }
-            var my = client.Actor as InstanceUnit;
-            my.Virtual.doEvent(CYVATROCustomOpType.OnUnitEnter);
+            client.Actor.Virtual.doEvent(CYVATROCustomOpType.OnUnitEnter);
         }
         protected override void OnPlayerLeft(PlayerClient client)
         {
@@ -432,7 +431,6 @@ namespace XmdsServerNode.Node
                     foreach (var p in notifyPlayers)
                     {
                         c = p.BindingObject;
-                        v1 = null;
                         if (c != null && c.BindingActor != null)
                         {
                             v1 = c.BindingActor.Virtual as XmdsVirtual;

@@ -23,8 +23,7 @@ namespace XmdsServerNode.Node
             mProxy = proxy;
         }
         public override IQuestAdapter CreateQuestAdapter(InstanceZone zone) {
-            var adapter = new XmdsQuestAdapterServerProfile(zone, mProxy);
-            return adapter;
+            return new XmdsQuestAdapterServerProfile(zone, mProxy);
         }
     }
 

@@ -49,8 +49,7 @@ namespace XmdsServerNode.Node.R2bNotify
 			Type type;
 			if (mMessageTypeMap.TryGetValue(eventName, out type))
 			{
-				R2BNotifyMessage obj = ReflectionUtil.CreateInstance(type) as R2BNotifyMessage;
-				return obj;
+				return ReflectionUtil.CreateInstance(type) as R2BNotifyMessage;
 			}
 			return null;
 		}
